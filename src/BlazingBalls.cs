@@ -57,8 +57,6 @@ namespace BlazingBalls
         public static RenderTarget2D stdRenderTarget;
         public static Texture2D stdTex2D;
 
-        //Depth Stencil Buffer:
-        public static DepthStencilBuffer stdDepthStencilBuffer;
 
         //Storage System
         public static Boolean userDeclinedStorage = false;
@@ -76,7 +74,7 @@ namespace BlazingBalls
             Content.RootDirectory = "Content";
 
             //Minimum pixel shader profile
-            graphics.MinimumPixelShaderProfile = ShaderProfile.PS_2_0;
+            graphics.GraphicsProfile = GraphicsProfile.HiDef;
 
             //Sync
             graphics.SynchronizeWithVerticalRetrace = false;
@@ -326,12 +324,9 @@ namespace BlazingBalls
             p2of2Viewport.Y = p2of2Viewport.Y + p2of2Viewport.Height;
 
             //Initialize render targets
-            stdRenderTarget = new RenderTarget2D(GraphicsDevice, 1280, 720, 1,
-                GraphicsDevice.DisplayMode.Format);
+            stdRenderTarget = new RenderTarget2D(GraphicsDevice, 1280, 720, false,
+                GraphicsDevice.DisplayMode.Format, DepthFormat.Depth24Stencil8);
             stdTex2D = new Texture2D(GraphicsDevice, 1280, 720);
-
-            //Initialize depth stencil
-            stdDepthStencilBuffer = new DepthStencilBuffer(GraphicsDevice, 1280, 720, GraphicsDevice.DepthStencilBuffer.Format);
 
             //Get Stencil Mode
             graphics.PreferredDepthStencilFormat = SelectStencilMode();
@@ -343,25 +338,9 @@ namespace BlazingBalls
             GraphicsAdapter adapter = GraphicsAdapter.DefaultAdapter;
             SurfaceFormat format = adapter.CurrentDisplayMode.Format;
 
-            if (adapter.CheckDepthStencilMatch(DeviceType.Hardware, format,
-                format, preferredStencilFormat))
+            if (adapter.IsProfileSupported(GraphicsProfile.HiDef))
             {
                 return preferredStencilFormat;
-            }
-            else if (adapter.CheckDepthStencilMatch(DeviceType.Hardware, format,
-            format, DepthFormat.Depth24Stencil8Single))
-            {
-                return DepthFormat.Depth24Stencil8Single;
-            }
-            else if (adapter.CheckDepthStencilMatch(DeviceType.Hardware, format,
-            format, DepthFormat.Depth24Stencil4))
-            {
-                return DepthFormat.Depth24Stencil4;
-            }
-            else if (adapter.CheckDepthStencilMatch(DeviceType.Hardware, format,
-            format, DepthFormat.Depth15Stencil1))
-            {
-                return DepthFormat.Depth15Stencil1;
             }
             else
             {

@@ -97,7 +97,6 @@ namespace BlazingBalls
 
         VideoPlayer vidPlayer;
         Video playingVideo;
-        DepthStencilBuffer renderDBuffer, HypOld;
 
         bool cameraInCloseUp = false, showHighScores = false;
 
@@ -213,7 +212,7 @@ namespace BlazingBalls
 
             #region Matrix Calculations + DirectionalLight...
 
-            basicEffect = new BasicEffect(GraphicsDevice, null);
+            basicEffect = new BasicEffect(GraphicsDevice);
             basicEffect.PreferPerPixelLighting = true;
 
             roadPlane = new Plane(Vector3.Down, 0);
@@ -302,8 +301,8 @@ namespace BlazingBalls
             GraphicsDevice.PresentationParameters.BackBufferWidth,
             GraphicsDevice.PresentationParameters.BackBufferHeight);
 
-            floorRenderTarget = new RenderTarget2D(GraphicsDevice, 512, 512, 1, GraphicsDevice.DisplayMode.Format);
-            highScoresRenderTarget = new RenderTarget2D(GraphicsDevice, 640, 360, 1, GraphicsDevice.DisplayMode.Format);
+            floorRenderTarget = new RenderTarget2D(GraphicsDevice, 512, 512, false, GraphicsDevice.DisplayMode.Format, DepthFormat.Depth24Stencil8);
+            highScoresRenderTarget = new RenderTarget2D(GraphicsDevice, 640, 360, false, GraphicsDevice.DisplayMode.Format, DepthFormat.Depth24Stencil8);
 
             #endregion
 
@@ -1388,15 +1387,13 @@ namespace BlazingBalls
             {
                 #region Render floor target...
 
-                GraphicsDevice.RenderState.DepthBufferEnable = true;
+                GraphicsDevice.DepthStencilState = DepthStencilState.Default;
                 // The floor is drawn into a 512x512 target first and then used as the texture of
                 // every floor tile.
-                GraphicsDevice.SetRenderTarget(0, floorRenderTarget);
-                HypOld = GraphicsDevice.DepthStencilBuffer;
-                GraphicsDevice.DepthStencilBuffer = renderDBuffer;
+                GraphicsDevice.SetRenderTarget(floorRenderTarget);
                 GraphicsDevice.Clear(Color.Black);
 
-                spriteBatch.Begin(SpriteBlendMode.Additive, SpriteSortMode.Deferred, SaveStateMode.SaveState);
+                spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive, null, null, null, crossFade);
 
                 crossFade.CurrentTechnique = crossFade.Techniques[0];
 
@@ -1416,19 +1413,11 @@ namespace BlazingBalls
                 crossFade.Parameters["ColourMap2"].SetValue(backdropTextures[nextFloorImage]);
                 crossFade.Parameters["TintColour"].SetValue(borderColour.ToVector4());
                 crossFade.Parameters["FadeAmount"].SetValue(crossfadeAmount);
-                crossFade.CommitChanges();
-
-                crossFade.Begin(SaveStateMode.SaveState);
-                crossFade.CurrentTechnique.Passes[0].Begin();
                 spriteBatch.Draw(backdropTextures[currentFloorImage], Vector2.Zero, Color.White);
                 spriteBatch.End();
 
-                crossFade.CurrentTechnique.Passes[0].End();
-                crossFade.End();
-
-                GraphicsDevice.DepthStencilBuffer = HypOld;
-                GraphicsDevice.SetRenderTarget(0, null);
-                floorTexture = floorRenderTarget.GetTexture();
+                GraphicsDevice.SetRenderTarget(null);
+                floorTexture = floorRenderTarget;
 
                 GraphicsDevice.Clear(Color.Black);
 
@@ -1442,12 +1431,10 @@ namespace BlazingBalls
 
                 if (showingCantPurchase)
                 {
-                    GraphicsDevice.SetRenderTarget(0, highScoresRenderTarget);
-                    HypOld = GraphicsDevice.DepthStencilBuffer;
-                    GraphicsDevice.DepthStencilBuffer = renderDBuffer;
+                    GraphicsDevice.SetRenderTarget(highScoresRenderTarget);
                     GraphicsDevice.Clear(Color.Black);
 
-                    spriteBatch.Begin(SpriteBlendMode.Additive, SpriteSortMode.Immediate, SaveStateMode.None);
+                    spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.Additive);
 
                     Vector2 pos1 = new Vector2(highScoresRenderTarget.Width / 2, 90);
                     pos1 -= mediumFont.MeasureString("You need to be signed in to a profile") / 2;
@@ -1467,9 +1454,8 @@ namespace BlazingBalls
 
                     spriteBatch.End();
 
-                    GraphicsDevice.DepthStencilBuffer = HypOld;
-                    GraphicsDevice.SetRenderTarget(0, null);
-                    highScoresTexture = highScoresRenderTarget.GetTexture();
+                    GraphicsDevice.SetRenderTarget(null);
+                    highScoresTexture = highScoresRenderTarget;
 
                     GraphicsDevice.Clear(Color.Black);
                 }
@@ -1479,12 +1465,10 @@ namespace BlazingBalls
 
                 if (showHighScores)
                 {
-                    GraphicsDevice.SetRenderTarget(0, highScoresRenderTarget);
-                    HypOld = GraphicsDevice.DepthStencilBuffer;
-                    GraphicsDevice.DepthStencilBuffer = renderDBuffer;
+                    GraphicsDevice.SetRenderTarget(highScoresRenderTarget);
                     GraphicsDevice.Clear(Color.Black);
 
-                    spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.SaveState);
+                    spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied, null, null, null, ripple);
 
                     if (highScoreCount == 0)
                     {
@@ -1530,10 +1514,6 @@ namespace BlazingBalls
 
                     ripple.Parameters["fTimer"].SetValue(rippleTimer);
                     ripple.Parameters["fxStrength"].SetValue(0.3f);
-                    ripple.CommitChanges();
-
-                    ripple.Begin();
-                    ripple.CurrentTechnique.Passes[0].Begin();
 
                     // The border colour is halved only to tint the backdrop and is put back after
                     // the batch; without the restore it would shrink toward black every frame.
@@ -1550,14 +1530,10 @@ namespace BlazingBalls
 
                     spriteBatch.End();
 
-                    ripple.CurrentTechnique.Passes[0].End();
-                    ripple.End();
-
                     borderColour = flippedRow;
 
-                    GraphicsDevice.DepthStencilBuffer = HypOld;
-                    GraphicsDevice.SetRenderTarget(0, null);
-                    highScoresTexture = highScoresRenderTarget.GetTexture();
+                    GraphicsDevice.SetRenderTarget(null);
+                    highScoresTexture = highScoresRenderTarget;
 
                     GraphicsDevice.Clear(Color.Black);
                 }
@@ -1565,11 +1541,8 @@ namespace BlazingBalls
 
                 #region Post-processed canvas render for background...
 
-                GraphicsDevice.RenderState.AlphaBlendEnable = false;
-                GraphicsDevice.RenderState.DepthBufferEnable = true;
-                GraphicsDevice.RenderState.DepthBufferWriteEnable = true;
-
-                basicEffect.Begin(SaveStateMode.SaveState);
+                GraphicsDevice.BlendState = BlendState.Opaque;
+                GraphicsDevice.DepthStencilState = DepthStencilState.Default;
 
                 // Only about 50 rows of blocks near the camera are drawn, starting 20 rows behind
                 // it, with 20 units of depth per row.
@@ -1613,7 +1586,8 @@ namespace BlazingBalls
                         DrawBasicEffectModel(screenArch, levelData.backdropMap[i].world[9], camera.View, camera.Projection, null, 0);
                 }
 
-                spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.SaveState);
+                // Deferred, so that the screen models drawn inside the batch keep their own shaders.
+                spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
 
                 Rectangle playerNameMask = new Rectangle(0, (int)(GraphicsDevice.PresentationParameters.BackBufferHeight * 0.78f), GraphicsDevice.PresentationParameters.BackBufferWidth, 56);
 
@@ -1834,7 +1808,6 @@ namespace BlazingBalls
                 #endregion
 
                 spriteBatch.End();
-                basicEffect.End();
 
                 #endregion
             }

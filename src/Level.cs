@@ -69,9 +69,6 @@ namespace BlazingBalls
 
         RenderTarget2D floorRenderTarget;
 
-        //I was having trouble with the backbuffer depth/stencil buffer, no idea why, I just set every rendertarget I made to use the same buffer
-        DepthStencilBuffer dsBufferOld, renderDBuffer;
-
         //Displaying where we're starting from on the menu screen!
         int startingLevel;
 
@@ -79,6 +76,7 @@ namespace BlazingBalls
         Plane roadPlane;
         Vector3 shadowLightDir;
         Matrix shadow;
+        DepthStencilState shadowStencil = new DepthStencilState { StencilEnable = true, ReferenceStencil = 0, StencilFunction = CompareFunction.Equal, StencilPass = StencilOperation.Increment };
 
         //The backdrop to the level can be anything loaded into backdropTextures[] but these variables keep track of the fallthrough from one to the
         //next allowing eachother to crossfade
@@ -301,7 +299,7 @@ namespace BlazingBalls
             //Default light direction for level
             shadowLightDir = Vector3.Down;
 
-            basicEffect = new BasicEffect(GraphicsDevice, null);
+            basicEffect = new BasicEffect(GraphicsDevice);
 
             blockColours = new Texture2D[14];
 
@@ -401,20 +399,19 @@ namespace BlazingBalls
 
             System.Diagnostics.Trace.WriteLine("Generating rendertargets...");
             // Retries until the floor target is built without an exception. The blur targets,
-            // frames and depth buffer are shared ones from BlazingBalls.
+            // which carry the depth buffer, and frames are shared ones from BlazingBalls.
             bool success = false;
             while (!success)
             {
                 try
                 {
-                    floorRenderTarget = new RenderTarget2D(GraphicsDevice, 512, 512, 1, SurfaceFormat.Color);
+                    floorRenderTarget = new RenderTarget2D(GraphicsDevice, 512, 512, false, SurfaceFormat.Color, DepthFormat.Depth24Stencil8);
                     blurTarget[0] = BlazingBalls.stdRenderTarget;
                     blurTarget[1] = BlazingBalls.stdRenderTarget;
                     currentFrame[0] = BlazingBalls.stdTex2D;
                     currentFrame[1] = BlazingBalls.stdTex2D;
                     previousFrame[0] = BlazingBalls.stdTex2D;
                     previousFrame[1] = BlazingBalls.stdTex2D;
-                    renderDBuffer = BlazingBalls.stdDepthStencilBuffer;
                     success = true;
                 }
                 catch
@@ -1377,14 +1374,11 @@ namespace BlazingBalls
             if (numberOfPlayers < 2)
             {
                 // Single player only: the backdrop is crossfaded into a 512 x 512 target that
-                // becomes the floor texture. The depth buffer is swapped to renderDBuffer for this
-                // and put back afterwards.
-                dsBufferOld = GraphicsDevice.DepthStencilBuffer;
-                GraphicsDevice.DepthStencilBuffer = renderDBuffer;
-                GraphicsDevice.SetRenderTarget(0, floorRenderTarget);
+                // becomes the floor texture.
+                GraphicsDevice.SetRenderTarget(floorRenderTarget);
                 GraphicsDevice.Clear(Color.Black);
 
-                spriteBatch.Begin(SpriteBlendMode.Additive, SpriteSortMode.Deferred, SaveStateMode.SaveState);
+                spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive, null, null, null, crossFade);
                 crossFade.CurrentTechnique = crossFade.Techniques[0];
                 // 0.005 per draw, so each backdrop takes 200 draws to fade into the next. Both
                 // indexes wrap over the eight textures.
@@ -1403,49 +1397,37 @@ namespace BlazingBalls
                 // The floor is tinted with player one's border colour.
                 crossFade.Parameters["TintColour"].SetValue(players[0].border.borderColour.ToVector4());
                 crossFade.Parameters["FadeAmount"].SetValue(crossfadeAmount);
-                crossFade.CommitChanges();
-                crossFade.Begin(SaveStateMode.SaveState);
-                crossFade.CurrentTechnique.Passes[0].Begin();
                 spriteBatch.Draw(backdropTextures[currentFloorImage],
                    Vector2.Zero,
                    Color.White);
                 spriteBatch.End();
-                crossFade.CurrentTechnique.Passes[0].End();
-                crossFade.End();
-                GraphicsDevice.DepthStencilBuffer = dsBufferOld;
-                // The target is unset before GetTexture, which XNA requires before its contents
-                // can be read.
-                GraphicsDevice.SetRenderTarget(0, null);
-                drawFloorImage = floorRenderTarget.GetTexture();
+                // The target is unset before it is used as the floor texture.
+                GraphicsDevice.SetRenderTarget(null);
+                drawFloorImage = floorRenderTarget;
                 GraphicsDevice.Clear(Color.Black);
             }
 
             //Something I never turned off - no idea what it actually did
-            GraphicsDevice.RenderState.AlphaBlendEnable = false;
+            GraphicsDevice.BlendState = BlendState.Opaque;
 
             #region Enable 3D Device States.
-            GraphicsDevice.RenderState.DepthBufferEnable = true;
-            GraphicsDevice.RenderState.DepthBufferWriteEnable = true;
+            GraphicsDevice.DepthStencilState = DepthStencilState.Default;
             #endregion
-
-            //Backup the dsbuffer
-            dsBufferOld = GraphicsDevice.DepthStencilBuffer;
-
-            //Use my custom-made proprietary depth buffer (this is now probably violating someone's copyright, that whole stencil bit...)
-            GraphicsDevice.DepthStencilBuffer = renderDBuffer;
 
             // All player views draw into one shared target, which then reaches the back buffer
             // through the ripple shader.
-            GraphicsDevice.SetRenderTarget(0, blurTarget[0]);
+            GraphicsDevice.SetRenderTarget(blurTarget[0]);
 
-            GraphicsDevice.Clear(Color.TransparentBlack);
+            GraphicsDevice.Clear(Color.Transparent);
 
             //For each player view, draw the level (assets are instanced so not that taxing)
             for (int playerView = 0; playerView < numberOfPlayers; playerView++)
             {
                 // Each player's view lands in its own part of the target through its viewport.
                 GraphicsDevice.Viewport = players[playerView].gameViewPort;
-                basicEffect.Begin(SaveStateMode.SaveState);
+                // The 3D states come back after the previous view's sprite batches, as SaveStateMode.SaveState gave.
+                GraphicsDevice.DepthStencilState = DepthStencilState.Default;
+                GraphicsDevice.BlendState = BlendState.Opaque;
 
                 // The drawing row is taken ahead of the ball by 0.2 times its Z speed.
                 currentRow = Math.Abs((int)(((players[playerView].world.Translation.Z - (players[playerView].ballVelocity.Z * -0.2f)) / 20)));
@@ -1540,13 +1522,8 @@ namespace BlazingBalls
                     // The stencil is cleared to 0, a pixel passes only while it still holds 0, and
                     // writing increments it. So each pixel takes at most one shadow layer, and
                     // overlapping shadow triangles do not darken twice.
-                    GraphicsDevice.RenderState.StencilEnable = true;
-                    GraphicsDevice.RenderState.ReferenceStencil = 0;
-                    GraphicsDevice.RenderState.StencilFunction = CompareFunction.Equal;
-                    GraphicsDevice.RenderState.StencilPass = StencilOperation.Increment;
-                    GraphicsDevice.RenderState.AlphaBlendEnable = true;
-                    GraphicsDevice.RenderState.SourceBlend = Blend.SourceAlpha;
-                    GraphicsDevice.RenderState.DestinationBlend = Blend.InverseSourceAlpha;
+                    GraphicsDevice.DepthStencilState = shadowStencil;
+                    GraphicsDevice.BlendState = BlendState.NonPremultiplied;
 
                     foreach (Vector3 position in gameLevel.coinMap)
                     {
@@ -1590,15 +1567,13 @@ namespace BlazingBalls
                     }
 
 
-                    GraphicsDevice.RenderState.StencilEnable = false;
-                    GraphicsDevice.RenderState.AlphaBlendEnable = false;
+                    GraphicsDevice.DepthStencilState = DepthStencilState.Default;
+                    GraphicsDevice.BlendState = BlendState.Opaque;
                 }
-
-                basicEffect.End();
 
                 if (players[playerView].lives > 0)
                 {
-                    spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.SaveState);
+                    spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied);
                     string timeString = "00:00:00";
                     if (!players[playerView].levelCompleted)
                     {
@@ -1706,7 +1681,7 @@ namespace BlazingBalls
                     }
                     spriteBatch.End();
 
-                    spriteBatch.Begin(SpriteBlendMode.Additive, SpriteSortMode.Deferred, SaveStateMode.SaveState);
+                    spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive);
                     foreach (Firework firework in players[playerView].fireworks)
                     {
                         if (firework.blendMode == ParticleBlendMode.Additive)
@@ -1716,7 +1691,7 @@ namespace BlazingBalls
                     }
                     spriteBatch.End();
 
-                    spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.SaveState);
+                    spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
                     foreach (Firework firework in players[playerView].fireworks)
                     {
                         if (firework.blendMode == ParticleBlendMode.Alpha)
@@ -1749,7 +1724,7 @@ namespace BlazingBalls
                         {
                             if (players[playerView].restartTimer > new TimeSpan(0, 0, 0))
                             {
-                                spriteBatch.Begin(SpriteBlendMode.Additive, SpriteSortMode.Deferred, SaveStateMode.SaveState);
+                                spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive);
                                 // The gaps in the text leave room for the button icon drawn 74 px
                                 // in. The black copy 2 px down and right is a drop shadow.
                                 spriteBatch.DrawString(debugFont, "Press     to continue game!",
@@ -1801,10 +1776,9 @@ namespace BlazingBalls
             // Last frame's texture is kept to blend with the new one in the ripple pass.
             previousFrame[0] = currentFrame[0];
 
-            GraphicsDevice.SetRenderTarget(0, null);
-            currentFrame[0] = blurTarget[0].GetTexture();
+            GraphicsDevice.SetRenderTarget(null);
+            currentFrame[0] = blurTarget[0];
 
-            GraphicsDevice.DepthStencilBuffer = dsBufferOld;
             GraphicsDevice.Clear(Color.Black);
 
             for (int playerView = 0; playerView < numberOfPlayers; playerView++)
@@ -1812,18 +1786,14 @@ namespace BlazingBalls
                 blur = ((float)Math.Abs(players[playerView].ballVelocity.Z) / 900);
                 source = new Rectangle(players[playerView].gameViewPort.X, players[playerView].gameViewPort.Y, players[playerView].gameViewPort.Width, players[playerView].gameViewPort.Height);
                 viewbox = new Rectangle(players[playerView].gameViewPort.X, players[playerView].gameViewPort.Y, players[playerView].gameViewPort.Width, players[playerView].gameViewPort.Height);
-                spriteBatch.Begin(SpriteBlendMode.Additive, SpriteSortMode.Deferred, SaveStateMode.SaveState);
+                spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive, null, null, null, screenRipple);
 
                 // Ripple time advances by 2 per second.
                 rippleTimer[playerView] = rippleTimer[playerView] + ((float)gameTime.ElapsedGameTime.Milliseconds / 500);
 
                 screenRipple.Parameters["fTimer"].SetValue(rippleTimer[playerView]);
                 screenRipple.Parameters["fxStrength"].SetValue(rippleAmount[playerView]);
-                screenRipple.CommitChanges();
 
-                screenRipple.Begin();
-
-                screenRipple.CurrentTechnique.Passes[0].Begin();
                 // Each view's rectangle is copied to the same place on screen, with the current
                 // and previous frames added together.
                 spriteBatch.Draw(currentFrame[0], viewbox, source,
@@ -1831,14 +1801,11 @@ namespace BlazingBalls
                 spriteBatch.Draw(previousFrame[0], viewbox, source,
                     Color.White, 0, Vector2.Zero, SpriteEffects.None, 0);
                 spriteBatch.End();
-                screenRipple.CurrentTechnique.Passes[0].End();
-
-                screenRipple.End();
             }
 
             if (playingGameOver)
             {
-                spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.SaveState);
+                spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied);
                 Rectangle rect = new Rectangle(0, 0, gameOverTexture.Width, gameOverTexture.Height);
                 Vector2 pos = new Vector2(640, 360);
                 TimeSpan since = DateTime.Now - gameOverFinish;
@@ -1857,7 +1824,7 @@ namespace BlazingBalls
                 // The pause menu uses the full-screen viewport rather than a player's half.
                 GraphicsDevice.Viewport = viewPort;
 
-                spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.SaveState);
+                spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied);
                 Vector2 screenCenter = new Vector2(GraphicsDevice.PresentationParameters.BackBufferWidth / 2, GraphicsDevice.PresentationParameters.BackBufferHeight / 2);
 
                 spriteBatch.Draw(pauseMenuTexture, screenCenter - new Vector2(pauseMenuTexture.Width / 2, pauseMenuTexture.Height / 2), players[0].border.borderColour);

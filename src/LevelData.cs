@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Storage;
 using System.IO;
 using System.Linq;
 
@@ -55,7 +54,7 @@ namespace BlazingBalls
         private static FileStream OpenTitleFile(string filename, FileMode mode,
                                                                      FileAccess access)
         {
-            string titlePath = System.IO.Path.Combine(StorageContainer.TitleLocation, filename);
+            string titlePath = System.IO.Path.Combine(AppContext.BaseDirectory, filename);
             return File.Open(titlePath, mode, access);
         }
         /// <summary>
