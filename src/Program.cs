@@ -8,9 +8,21 @@ namespace BlazingBalls
         /// </summary>
         static void Main(string[] args)
         {
-            using (BlazingBalls game = new BlazingBalls())
+            try
             {
-                game.Run();
+                using (BlazingBalls game = new BlazingBalls())
+                {
+                    VirtualControllers.Attach(game);
+                    game.Run();
+                }
+            }
+            catch (System.Exception exception)
+            {
+                using (CrashDebugGame crash = new CrashDebugGame(exception))
+                {
+                    VirtualControllers.Attach(crash);
+                    crash.Run();
+                }
             }
         }
     }
