@@ -1679,6 +1679,7 @@ namespace BlazingBalls
                         if (textFall.player == playerView)
                             textFall.Draw(spriteBatch, debugFont);
                     }
+                    players[playerView].border.Draw(spriteBatch);
                     spriteBatch.End();
 
                     spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive);

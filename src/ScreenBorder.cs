@@ -41,6 +41,17 @@ namespace BlazingBalls
             points = Points;
             cornerSize = CornerSize;
 
+            // BorderSource holds a corner in each of its corners and the 10-pixel side pieces between
+            // them, so it is cornerSize * 2 + 10 pixels square.
+            topLeft = new Rectangle(0, 0, cornerSize, cornerSize);
+            topHoriz = new Rectangle(cornerSize, 0, 10, cornerSize);
+            topRight = new Rectangle(cornerSize + 10, 0, cornerSize, cornerSize);
+            leftVert = new Rectangle(0, cornerSize, cornerSize, 10);
+            rightVert = new Rectangle(cornerSize + 10, cornerSize, cornerSize, 10);
+            bottomLeft = new Rectangle(0, cornerSize + 10, cornerSize, cornerSize);
+            bottomHoriz = new Rectangle(cornerSize, cornerSize + 10, 10, cornerSize);
+            bottomRight = new Rectangle(cornerSize + 10, cornerSize + 10, cornerSize, cornerSize);
+
             borderColour = Color.LightBlue;
 
             borderPresetColours[0] = Color.White;
