@@ -18,12 +18,28 @@ namespace BlazingBalls
             }
             catch (System.Exception exception)
             {
+                DropDisposedContexts();
                 using (CrashDebugGame crash = new CrashDebugGame(exception))
                 {
                     VirtualControllers.Attach(crash);
                     crash.Run();
                 }
             }
+            finally
+            {
+                DropDisposedContexts();
+            }
+        }
+
+        /// <summary>
+        /// MonoGame DesktopGL deletes a disposed game's GL contexts in the next game's run loop,
+        /// after SDL has been shut down and started again, which crashes the next game. Dropping
+        /// them while SDL is down lets the crash screen (and any later game) run.
+        /// </summary>
+        static void DropDisposedContexts()
+        {
+            typeof(Microsoft.Xna.Framework.Graphics.GraphicsDevice).GetMethod("DisposeContexts",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
         }
     }
 #endif
