@@ -108,11 +108,12 @@ namespace BlazingBalls
                 }
 
                 // Tiles are placed every 10 pixels along the segment, and the last one starts
-                // below the truncated length.
+                // below the truncated length. The right and bottom pieces sit inside the outline,
+                // since on this platform the title-safe area is the whole view.
                 for (int j = 0; j < length; j += 10)
                 {
                     spriteBatch.Draw(sourceTexture,
-                        points[i] + (direction * j),
+                        points[i] + (direction * j) - new Vector2(direction.Y > 0 ? source.Width : 0, direction.X < 0 ? source.Height : 0),
                         source,
                         borderColour,
                         0f,
@@ -127,7 +128,7 @@ namespace BlazingBalls
             // assumed to have at least four points: 0 bottom-left, 1 top-left, 2 top-right, 3
             // bottom-right.
             spriteBatch.Draw(sourceTexture,
-                points[0],
+                points[0] - new Vector2(0, bottomLeft.Height),
                 bottomLeft,
                 borderColour,
                 0f,
@@ -147,7 +148,7 @@ namespace BlazingBalls
                 1f);
 
             spriteBatch.Draw(sourceTexture,
-                points[2],
+                points[2] - new Vector2(topRight.Width, 0),
                 topRight,
                 borderColour,
                 0f,
@@ -157,7 +158,7 @@ namespace BlazingBalls
                 1f);
 
             spriteBatch.Draw(sourceTexture,
-                points[3],
+                points[3] - new Vector2(bottomRight.Width, bottomRight.Height),
                 bottomRight,
                 borderColour,
                 0f,
