@@ -467,8 +467,8 @@ namespace BlazingBalls
                     camPosition = Vector3.Forward * 250 + Vector3.Up * 50;
 
                     // The close-up ends on its own when a non-looping video such as the tutorial
-                    // finishes, but not while the score list is open.
-                    if (vidPlayer.State == MediaState.Stopped && !showHighScores) cameraInCloseUp = false;
+                    // finishes, but not while the score list or the controls are open.
+                    if (vidPlayer.State == MediaState.Stopped && !showHighScores && !showingControls) cameraInCloseUp = false;
                 }
 
                 #region Cycle (through preset) menu colours...
@@ -855,7 +855,7 @@ namespace BlazingBalls
 
                         #endregion
 
-                        if (!windingDown && !showingCantPurchase)
+                        else if (!windingDown)
                         {
                             #region Navigate backwards through the menu items...
 
