@@ -128,7 +128,7 @@ namespace BlazingBalls
                         mainMenu.player1Pic = player.GetProfile().GamerPicture;
                         mainMenu.player1Tag = player.Gamertag;
                     }
-                    if (player.PlayerIndex == e.Gamer.PlayerIndex && player.PlayerIndex == mainMenu.player2)
+                    if (mainMenu.player2Found && player.PlayerIndex == e.Gamer.PlayerIndex && player.PlayerIndex == mainMenu.player2)
                     {
                         gamer2Profile = player;
                         mainMenu.player2Pic = player.GetProfile().GamerPicture;
@@ -177,7 +177,7 @@ namespace BlazingBalls
                         break;
                 }
             }
-            if (e.Gamer.PlayerIndex == mainMenu.player2)
+            if (mainMenu.player2Found && e.Gamer.PlayerIndex == mainMenu.player2)
             {
                 mainMenu.player2Found = true;
                 switch (e.Gamer.PlayerIndex)
