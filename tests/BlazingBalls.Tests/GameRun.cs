@@ -98,13 +98,18 @@ namespace BlazingBalls.Tests
             return () => DateTime.Now >= until;
         }
 
-        /// <summary>Presses and releases a button over a few updates.</summary>
+        /// <summary>
+        /// Presses and releases a button, waiting each time until the game reads the change, then
+        /// lets the game finish one more update. (Several updates can pass between two reads of
+        /// the controllers, so a fixed count of updates may miss a press.)
+        /// </summary>
         public static IEnumerable<Func<bool>> Press(PlayerIndex index, Buttons button)
         {
             VirtualControllers.SetButton(index, button, true);
-            yield return Frames(4);
+            yield return () => GamePad.GetState(index).IsButtonDown(button);
             VirtualControllers.SetButton(index, button, false);
-            yield return Frames(4);
+            yield return () => GamePad.GetState(index).IsButtonUp(button);
+            yield return Frames(1);
         }
 
         /// <summary>
