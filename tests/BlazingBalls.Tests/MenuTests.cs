@@ -29,13 +29,20 @@ namespace BlazingBalls.Tests
         [InlineData("Alice")]
         public void StartJoinsPlayerOneWithMenuMusicThenAnotherControllerJoinsPlayerTwo(string gamertag)
         {
-            Play(game => Join(game, gamertag));
+            // A profile comes from the setting, as a player would sign one in.
+            Environment.SetEnvironmentVariable("BLAZINGBALLS_PROFILES", gamertag == null ? null : "One=" + gamertag);
+            try
+            {
+                Play(game => Join(game, gamertag));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BLAZINGBALLS_PROFILES", null);
+            }
         }
 
         static IEnumerable<Func<bool>> Join(Game game, string gamertag)
         {
-            if (gamertag != null)
-                SignedInGamer.SimulateSignIn(One, gamertag, false);
             foreach (var step in ToMenu(null)) yield return step;
             foreach (var step in Press(One, Buttons.Start)) yield return step;
             SignedInGamer gamer = Gamer.SignedInGamers[One];
