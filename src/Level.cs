@@ -953,7 +953,7 @@ namespace BlazingBalls
                         // The tile footprint is 40 units across in X and Z, centred on the block's
                         // translation.
                         currentBox.Min = gameLevel.levelMap[currentRow].world[currentCol].Translation + (Vector3.Forward * 20 + Vector3.Left * 20);
-                        currentBox.Max = gameLevel.levelMap[currentRow].world[currentCol].Translation + (Vector3.Backward * 20 + Vector3.Down * 5 + Vector3.Right * 20);
+                        currentBox.Max = gameLevel.levelMap[currentRow].world[currentCol].Translation + (Vector3.Backward * 20 + Vector3.Right * 20);
 
                         // On contact the ball is snapped to Y 6.5, and a fall turns into a bounce
                         // at 65% speed, so -100 becomes 65. Gravity is skipped for this update.
@@ -1013,7 +1013,7 @@ namespace BlazingBalls
                             // A ball below the top is pushed back toward +Z in 0.02-unit steps
                             // until it no longer touches it.
                             aheadBox.Min = gameLevel.levelMap[currentRow + 1].world[currentCol].Translation + (Vector3.Forward * 10 + Vector3.Left * 10);
-                            aheadBox.Max = gameLevel.levelMap[currentRow].world[currentCol].Translation + (Vector3.Backward * 10 + Vector3.Down * 5 + Vector3.Right * 10);
+                            aheadBox.Max = gameLevel.levelMap[currentRow].world[currentCol].Translation + (Vector3.Backward * 10 + Vector3.Right * 10);
                             while (playerSphere.Intersects(aheadBox) && players[i].ballPosition.Y < 5)
                             {
                                 players[i].ballPosition = players[i].ballPosition + Vector3.Backward * 0.02f;
@@ -1031,7 +1031,7 @@ namespace BlazingBalls
                         {
                             leftBox = new BoundingBox();
                             leftBox.Min = gameLevel.levelMap[currentRow].world[currentCol - 1].Translation + (Vector3.Forward * 10 + Vector3.Left * 10);
-                            leftBox.Max = gameLevel.levelMap[currentRow].world[currentCol - 1].Translation + (Vector3.Backward * 10 + Vector3.Down * 5 + Vector3.Right * 10);
+                            leftBox.Max = gameLevel.levelMap[currentRow].world[currentCol - 1].Translation + (Vector3.Backward * 10 + Vector3.Right * 10);
                             // Besides stepping the ball clear, a velocity kick of 4 sends it away
                             // from the side it hit.
                             if (playerSphere.Intersects(leftBox) && players[i].ballPosition.Y < 5) 
@@ -1057,7 +1057,7 @@ namespace BlazingBalls
                         {
                             rightBox = new BoundingBox();
                             rightBox.Min = gameLevel.levelMap[currentRow].world[currentCol + 1].Translation + (Vector3.Forward * 10 + Vector3.Left * 10);
-                            rightBox.Max = gameLevel.levelMap[currentRow].world[currentCol + 1].Translation + (Vector3.Backward * 10 + Vector3.Down * 5 + Vector3.Right * 10);
+                            rightBox.Max = gameLevel.levelMap[currentRow].world[currentCol + 1].Translation + (Vector3.Backward * 10 + Vector3.Right * 10);
                             if (playerSphere.Intersects(rightBox) && players[i].ballPosition.Y < 5) 
                                 players[i].ballVelocity = players[i].ballVelocity + (Vector3.Right * 4);
 
