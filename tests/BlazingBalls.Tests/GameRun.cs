@@ -40,6 +40,10 @@ namespace BlazingBalls.Tests
             BlazingBalls.retryStorage = false;
             string storage = Path.Combine(Path.GetTempPath(), "BlazingBalls.Tests", Guid.NewGuid().ToString());
             Environment.SetEnvironmentVariable("BLAZINGBALLS_STORAGE", storage);
+            // A game's disposal stops MonoGame's song streamer for good (songs never end after
+            // that), and a process normally runs one game: each run gets a new streamer.
+            typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Audio.OggStreamer")
+                .GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Action<Game> hook = game => game.Components.Add(new GameRun(game,
                 game is CrashDebugGame ? (crashScript ?? Crashed)(game) : script(game), seconds));
             VirtualControllers.Attached += hook;
