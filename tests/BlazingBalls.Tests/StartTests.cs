@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Media;
 using Xunit;
 using static BlazingBalls.Tests.GameRun;
 
@@ -21,8 +22,15 @@ namespace BlazingBalls.Tests
             yield return () => Field<float>(menu, "splashFade") > 0.5f;
             Assert.False(Field<bool>(menu, "splashDone"));
             yield return () => Field<bool>(menu, "splashDone");
-            yield return Frames(30);
-            // The menu waits for 'Player 1 Press START!' while no controller is found.
+            // The menu waits for 'Player 1 Press START!' while no controller is found, with the
+            // attract video on its screen, again 20 s after it ends.
+            dynamic video = Field<object>(menu, "vidPlayer");
+            Assert.Equal(MediaState.Playing, (MediaState)video.State);
+            yield return () => video.State == MediaState.Stopped;
+            yield return () => Field<bool>(menu, "waitingForVideoRestart");
+            Assert.Equal(MediaState.Stopped, (MediaState)video.State);
+            SetField(menu, "restartTitleVideo", DateTime.Now);
+            yield return () => video.State == MediaState.Playing;
             Assert.False(menu.controllerFound);
             foreach (var step in Press(PlayerIndex.One, Buttons.Start)) yield return step;
             Assert.True(menu.controllerFound);
