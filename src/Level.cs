@@ -1574,6 +1574,7 @@ namespace BlazingBalls
                 if (players[playerView].lives > 0)
                 {
                     spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied);
+                    players[playerView].border.Draw(spriteBatch);
                     string timeString = "00:00:00";
                     if (!players[playerView].levelCompleted)
                     {
@@ -1679,7 +1680,6 @@ namespace BlazingBalls
                         if (textFall.player == playerView)
                             textFall.Draw(spriteBatch, debugFont);
                     }
-                    players[playerView].border.Draw(spriteBatch);
                     spriteBatch.End();
 
                     spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive);
