@@ -58,19 +58,17 @@ namespace BlazingBalls
                 killMe = true;
             }
 
-            // Whole milliseconds of age, e.g. 2.35 s gives 350 + 2000 = 2350; it ignores minutes,
-            // but the particle is killed at five seconds anyway.
-            float elapsed = Age.Milliseconds + (Age.Seconds * 1000);
+            // Milliseconds of this frame's step, e.g. about 16.7 at 60 updates a second.
+            float elapsed = (float)gameTime.ElapsedGameTime.TotalMilliseconds;
 
-            // The rates are multiplied by total age, not by the frame step, so zoom, rotation and
-            // fade grow faster every frame the particle lives.
+            // The rates are per millisecond, so zoom, rotation and fade grow steadily with age.
             Zoom += ZoomRate * elapsed;
             Rotation += (float)(RotationRate * elapsed);
             Fade += FadeRate * elapsed;
             if(blendMode == ParticleBlendMode.Additive)
             {
                 // Fade starts at zero, so the first frame divides by zero unless FadeRate and the
-                // age are both non-zero.
+                // frame step are both non-zero.
                 CurrentColour = Colour.ToVector3() / Fade;
                 currentColour = new Color(CurrentColour.X, CurrentColour.Y, CurrentColour.Z, 255f);
 
@@ -78,15 +76,14 @@ namespace BlazingBalls
             if(blendMode == ParticleBlendMode.Alpha)
             {
                 CurrentColour = Colour.ToVector3() / Fade;
-                currentColour = new Color(CurrentColour.X, CurrentColour.Y, CurrentColour.Z, (byte)(255f / Fade));
+                currentColour = new Color(CurrentColour.X, CurrentColour.Y, CurrentColour.Z, 1f / Fade);
 
             }
 
-            // Gravity adds to +Y, and it accumulates with total age each frame.
-            Motion.Y += 9.8f * elapsed;
-            // The integer division Milliseconds/1000 is always zero, so position only moves in
-            // whole-second steps of Age.Seconds.
-            WorldPosition = Origin + ((float)((Age.Milliseconds/1000) + Age.Seconds) * Motion);
+            // Gravity adds 9.8 a second to +Y.
+            Motion.Y += 9.8f * elapsed / 1000;
+            // Age in seconds, fractions included, times the motion.
+            WorldPosition = Origin + ((float)((Age.Milliseconds/1000f) + Age.Seconds) * Motion);
 
             Vector3 sp = VP.Project(WorldPosition, CameraProj, CameraView, Matrix.Identity);
             // A projected depth of 1 or more lies at or beyond the far plane, so the screen

@@ -148,6 +148,19 @@ namespace BlazingBalls.Tests
             Assert.Equal(drawn, Record.Exception(() => firework.Draw(null)) is NullReferenceException);
         }
 
+        // Half a second in, a firework has gone half its motion; a 60th of a second adds a 60th
+        // of 9.8 to its upward motion and a 60th of a second's fade: 2 halves an alpha one.
+        [Fact]
+        public void AFireworkMovesWithItsAgeUnderGravityAndFades()
+        {
+            Firework firework = new Firework(ParticleBlendMode.Alpha, null, Vector3.Zero, 0, 0, 0.12f, Color.White, new Vector3(0, 0, -10));
+            firework.Born = DateTime.Now.AddSeconds(-0.5);
+            firework.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0)), new Viewport(0, 0, 100, 100), Matrix.Identity, Matrix.Identity, 0);
+            Assert.Equal(9.8f / 60, firework.Motion.Y, 3);
+            Assert.InRange(firework.WorldPosition.Z, -5.5f, -4.9f);
+            Assert.InRange(firework.currentColour.A, 126, 128);
+        }
+
         [Fact]
         public void AddFireworkReusesTheFirstSlotOlderThanFourSeconds()
         {
