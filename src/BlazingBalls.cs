@@ -405,7 +405,7 @@ namespace BlazingBalls
                 mainMenu.Enabled = true;
                 mainGameRunning = false;
                 Trace.WriteLine("Removing mainGame from component stack...");
-                this.Components.RemoveAt(this.Components.Count - 1);
+                this.Components.Remove(mainGame);
                 Trace.WriteLine("mainGame REMOVED!");
                 mainGame.Dispose();
                 mainGameLoaded = false;
@@ -439,6 +439,7 @@ namespace BlazingBalls
                     {
                         Trace.WriteLine("COMPONENT ADDITION FAILED!");
                         Trace.WriteLine(ex.Message);
+                        throw;
                     }
                     Trace.WriteLine("Component ADDED!");
                     mainGameLoaded = true;

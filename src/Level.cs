@@ -450,8 +450,6 @@ namespace BlazingBalls
             int removeSelect = -1;
             for(int i = 0; i < fallingText.Count; i++)
             {
-                fallingText[i].Update();
-
                 if (fallingText[i].currentColour < 0.001)
                 {
                     removeSelect = i;
@@ -1550,7 +1548,7 @@ namespace BlazingBalls
                         {
                             players[0].ballMatrix = Matrix.Identity *
                                 Matrix.CreateScale(0.6f + ((players[0].ballPosition.Y - 10) / 50)) *
-                                    Matrix.CreateFromAxisAngle(Vector3.Left, players[playerView].currentMainRotation) *
+                                    Matrix.CreateFromAxisAngle(Vector3.Left, players[0].currentMainRotation) *
                                         Matrix.CreateTranslation(players[0].ballPosition);
                             if (players[0].ballPosition.Y > -3)
                                 DrawShadow(standardSphere, players[0].ballMatrix, players[playerView].Camera.View, players[playerView].Camera.Projection, playerView);

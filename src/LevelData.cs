@@ -158,9 +158,7 @@ namespace BlazingBalls
             
             
             int padMin = 0;
-            // The last row is excluded from the matrix loop below, so its world matrices stay
-            // zero.
-            int padMax = levelMap.Count() - 1;
+            int padMax = levelMap.Count();
             // Stays at 100 when no row starts with F; the coin picker then draws rows 0 to 99 and
             // can go past a shorter map.
             int endSceneAt = 100;

@@ -101,10 +101,11 @@ namespace BlazingBalls
 
         public Color InterpolateColour(Color current, Color target)
         {
-            float newR = current.R + ((target.R - current.R) / 20);
-            float newG = current.G + ((target.G - current.G) / 20);
-            float newB = current.B + ((target.B - current.B) / 20);
-            float newA = current.A + ((target.A - current.A) / 20);
+            // A twentieth of each gap, rounded away from zero, so a gap under 20 still closes.
+            float newR = current.R + ((target.R - current.R + Math.Sign(target.R - current.R) * 19) / 20);
+            float newG = current.G + ((target.G - current.G + Math.Sign(target.G - current.G) * 19) / 20);
+            float newB = current.B + ((target.B - current.B + Math.Sign(target.B - current.B) * 19) / 20);
+            float newA = current.A + ((target.A - current.A + Math.Sign(target.A - current.A) * 19) / 20);
 
             Color potato = new Color((byte)newR, (byte)newG, (byte)newB, (byte)newA);
             return potato;

@@ -100,7 +100,7 @@ namespace BlazingBalls.Tests
             Assert.Equal(expected, cam.Height);
         }
 
-        // A twentieth of the way; the colour's integer division leaves a gap under 20 alone.
+        // A twentieth of the way; a colour gap under 20 still moves by one.
         [Fact]
         public void MenuTileEasesATwentiethOfTheWay()
         {
@@ -109,7 +109,7 @@ namespace BlazingBalls.Tests
             tile.targetColour = new Color(200, 119, 0);
             tile.Update();
             Assert.Equal(new Vector2(30, 35), tile.currentScreenPos);
-            Assert.Equal(new Color(105, 100, 95), tile.currentColour);
+            Assert.Equal(new Color(105, 101, 95), tile.currentColour);
         }
 
         // A fiftieth of each gap, rounded toward zero: 82 gives 1, -216 gives -4, 49 gives 0.
