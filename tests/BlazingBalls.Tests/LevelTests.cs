@@ -30,6 +30,9 @@ namespace BlazingBalls.Tests
             foreach (var step in StartLevel(game, 3)) yield return step;
             Level level = Field<Level>(game, "mainGame");
             Player p = level.players[0];
+            // Coins lie at random, some on the finish rows after the first: none here, so the
+            // tally alone adds to the score.
+            Data(level).coinMap.Clear();
             yield return () => p.three;
             Assert.True(Played("three"));
             Assert.False(p.controllingBall);
