@@ -1517,7 +1517,7 @@ namespace BlazingBalls
 
                     // The border colour is halved only to tint the backdrop and is put back after
                     // the batch; without the restore it would shrink toward black every frame.
-                    Color flippedRow = borderColour;
+                    Color savedBorderColour = borderColour;
                     borderColour.R /= 2;
                     borderColour.G /= 2;
                     borderColour.B /= 2;
@@ -1530,7 +1530,7 @@ namespace BlazingBalls
 
                     spriteBatch.End();
 
-                    borderColour = flippedRow;
+                    borderColour = savedBorderColour;
 
                     GraphicsDevice.SetRenderTarget(null);
                     highScoresTexture = highScoresRenderTarget;

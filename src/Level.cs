@@ -1810,9 +1810,9 @@ namespace BlazingBalls
                 TimeSpan since = DateTime.Now - gameOverFinish;
                 // gameOverFinish lies 5 s ahead, so the image scale starts at 5 and shrinks to 0
                 // as the screen closes.
-                float fanciness = Math.Abs((float)(since.TotalSeconds));
+                float gameOverScale = Math.Abs((float)(since.TotalSeconds));
 
-                spriteBatch.Draw(gameOverTexture, pos, rect, Color.White, 0, new Vector2(gameOverTexture.Width / 2, gameOverTexture.Height / 2), fanciness, SpriteEffects.None, 0);
+                spriteBatch.Draw(gameOverTexture, pos, rect, Color.White, 0, new Vector2(gameOverTexture.Width / 2, gameOverTexture.Height / 2), gameOverScale, SpriteEffects.None, 0);
 
                 spriteBatch.End();
             }

@@ -95,8 +95,8 @@ namespace BlazingBalls
             float newX = current.X + ((target.X - current.X) / 20);
             float newY = current.Y + ((target.Y - current.Y) / 20);
 
-            Vector2 potato = new Vector2(newX, newY);
-            return potato;
+            Vector2 newPosition = new Vector2(newX, newY);
+            return newPosition;
         }
 
         public Color InterpolateColour(Color current, Color target)
@@ -107,8 +107,8 @@ namespace BlazingBalls
             float newB = current.B + ((target.B - current.B + Math.Sign(target.B - current.B) * 19) / 20);
             float newA = current.A + ((target.A - current.A + Math.Sign(target.A - current.A) * 19) / 20);
 
-            Color potato = new Color((byte)newR, (byte)newG, (byte)newB, (byte)newA);
-            return potato;
+            Color newColour = new Color((byte)newR, (byte)newG, (byte)newB, (byte)newA);
+            return newColour;
 
         }
     }
