@@ -33,7 +33,7 @@ namespace BlazingBalls
             screenPosition += screenVelocity;
             // Alpha shrinks by 2% per update: 0.95 falls to about 0.125 after 100 updates.
             currentColour *= 0.98f;
-            screenColour = (new Color(1, 1, 1, (float)currentColour));
+            screenColour = (new Color(1, 1, 1, currentColour));
         }
 
 

@@ -63,7 +63,7 @@ namespace BlazingBalls
 
             // The rates are per millisecond, so zoom, rotation and fade grow steadily with age.
             Zoom += ZoomRate * elapsed;
-            Rotation += (float)(RotationRate * elapsed);
+            Rotation += RotationRate * elapsed;
             Fade += FadeRate * elapsed;
             if(blendMode == ParticleBlendMode.Additive)
             {
@@ -83,7 +83,7 @@ namespace BlazingBalls
             // Gravity adds 9.8 a second to +Y.
             Motion.Y += 9.8f * elapsed / 1000;
             // Age in seconds, fractions included, times the motion.
-            WorldPosition = Origin + ((float)((Age.Milliseconds/1000f) + Age.Seconds) * Motion);
+            WorldPosition = Origin + (((Age.Milliseconds/1000f) + Age.Seconds) * Motion);
 
             Vector3 sp = VP.Project(WorldPosition, CameraProj, CameraView, Matrix.Identity);
             // A projected depth of 1 or more lies at or beyond the far plane, so the screen
@@ -104,7 +104,7 @@ namespace BlazingBalls
             // Only the first two seconds are drawn, although the particle lives for five.
             if (Age.TotalSeconds < 2)
             {
-                spriteBatch.Draw(Sprite, ScreenPosition, null, currentColour, Rotation, new Vector2((int)(Sprite.Width / 2), (int)(Sprite.Height / 2)), Zoom, SpriteEffects.None, 0);
+                spriteBatch.Draw(Sprite, ScreenPosition, null, currentColour, Rotation, new Vector2(Sprite.Width / 2, Sprite.Height / 2), Zoom, SpriteEffects.None, 0);
             }
         }
 

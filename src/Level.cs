@@ -1782,7 +1782,7 @@ namespace BlazingBalls
 
             for (int playerView = 0; playerView < numberOfPlayers; playerView++)
             {
-                blur = ((float)Math.Abs(players[playerView].ballVelocity.Z) / 900);
+                blur = (Math.Abs(players[playerView].ballVelocity.Z) / 900);
                 source = new Rectangle(players[playerView].gameViewPort.X, players[playerView].gameViewPort.Y, players[playerView].gameViewPort.Width, players[playerView].gameViewPort.Height);
                 viewbox = new Rectangle(players[playerView].gameViewPort.X, players[playerView].gameViewPort.Y, players[playerView].gameViewPort.Width, players[playerView].gameViewPort.Height);
                 spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive, null, null, null, screenRipple);
